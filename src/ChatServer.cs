@@ -288,8 +288,8 @@ namespace Server
 
                 while (true)
                 {
-                    String TimeDate = DateTime.Now.ToString("dd MMMM yyyy | HH:mm:ss");
                     String ind = Console.ReadLine();
+                    String TimeDate = DateTime.Now.ToString("dd MMMM yyyy | HH:mm:ss");
                     if (ind == "#")
                     {
                         Console.Clear();
@@ -301,8 +301,8 @@ namespace Server
             }
             catch(Exception e)
             {
-                Disconnect();
                 Console.WriteLine(e.Message);
+                Disconnect();
             }
         }
     }

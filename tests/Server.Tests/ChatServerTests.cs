@@ -14,6 +14,14 @@ namespace Server.Tests
         }
 
         [Fact]
+        public void WrongPortIsReported()
+        {
+            using var server = new ServerProcess("abc");
+            Assert.True(server.Process.WaitForExit(10000));
+            server.WaitOutput("not in a correct format");
+        }
+
+        [Fact]
         public void JoinIsAnnouncedToOthers()
         {
             using var server = new ServerProcess();
