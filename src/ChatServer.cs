@@ -207,14 +207,14 @@ namespace Server
             }
         }
 
-        internal static void BroadcastMessage(string message, string id, string _Id = null)
+        internal static void BroadcastMessage(string message, string id, string recipientId = null)
         {
             byte[] data = Encoding.Unicode.GetBytes(message);
             ClientInfo[] clients = GetClientsSnapshot();
 
-            if (_Id != null)
+            if (recipientId != null)
             {
-                var c = clients.FirstOrDefault(x => x.Id == _Id);
+                var c = clients.FirstOrDefault(x => x.Id == recipientId);
                 c.Stream.Write(data, 0, data.Length);
             }
             else  
