@@ -85,7 +85,7 @@ namespace Server
                                         message = message.Substring(ind + 1);
                                         if (message != "")
                                         {
-                                            Program.BroadcastMessageLog(String.Format("[{0}] [ЛС]: {1}", userName, message), Id, login);
+                                            Program.BroadcastMessageToLogin(String.Format("[{0}] [ЛС]: {1}", userName, message), Id, login);
                                             break;
                                         }
                                         else Program.BroadcastMessage("[Предупреждение]: Сообщение пусто, используйте: /ls [Никнейм] [Сообщение]", Id, Id);
@@ -227,7 +227,7 @@ namespace Server
             }
         }
 
-        internal static void BroadcastMessageLog(string message, string id, string login = null)
+        internal static void BroadcastMessageToLogin(string message, string id, string login = null)
         { 
             byte[] data = Encoding.Unicode.GetBytes(message);
             ClientInfo[] clients = GetClientsSnapshot();
