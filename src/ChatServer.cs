@@ -288,9 +288,9 @@ namespace Server
 
                 while (true)
                 {
-                    String ind = Console.ReadLine();
+                    String line = Console.ReadLine();
                     String TimeDate = DateTime.Now.ToString("dd MMMM yyyy | HH:mm:ss");
-                    if (ind == "#")
+                    if (line == "#")
                     {
                         Console.Clear();
                         Console.WriteLine("Сервер [by Ivan Sidorov: chatdev.example] остановлен....... [" +TimeDate+ "]");
