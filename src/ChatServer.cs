@@ -260,8 +260,7 @@ namespace Server
 
         internal static bool CheckLogin(string login)
         {
-            var c = GetClientsSnapshot().FirstOrDefault(x => x.userName == login);
-            return c != null ? true : false;
+            return GetClientsSnapshot().FirstOrDefault(x => x.userName == login) != null;
         }
 
         internal static void Disconnect()
