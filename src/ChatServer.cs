@@ -196,7 +196,7 @@ namespace Server
                     {
                         Clients.Add(client);
                     }
-                    Thread clientThread = new Thread(new ThreadStart(client.StartStopClient));
+                    Thread clientThread = new Thread(client.StartStopClient);
                     clientThread.Start();
                 }
             }
