@@ -11,6 +11,7 @@ namespace Server
     public class ClientInfo
     {
         TcpClient client;
+        Decoder decoder = Encoding.Unicode.GetDecoder();
 
         internal string Id { get; private set; }
         internal NetworkStream Stream { get; private set; }
@@ -50,7 +51,6 @@ namespace Server
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                Console.ReadLine();
             }
             finally
             {
@@ -129,13 +129,14 @@ namespace Server
         private string GetMessage()
         {
             byte[] data = new byte[64];
+            char[] chars = new char[data.Length];
             StringBuilder builder = new StringBuilder();
             int bytes = 0;
 
             do //Читаем данные клиента пока есть доступные данные
             {
                 bytes = Stream.Read(data, 0, data.Length);
-                builder.Append(Encoding.Unicode.GetString(data, 0, bytes));
+                builder.Append(chars, 0, decoder.GetChars(data, 0, bytes, chars, 0));
             }
             while (Stream.DataAvailable);
 
@@ -191,7 +192,7 @@ namespace Server
                 while (true)
                 {
                     TcpClient tcpClient = tcpListener.AcceptTcpClient();
-                    ClientInfo client = new ClientInfo(tcpClient, ((IPEndPoint)tcpClient.Client.RemoteEndPoint).Port.ToString());
+                    ClientInfo client = new ClientInfo(tcpClient, tcpClient.Client.RemoteEndPoint.ToString());
                     lock (ClientsLock)
                     {
                         Clients.Add(client);
@@ -222,7 +223,7 @@ namespace Server
                 for (int i = 0; i < clients.Length; i++)
                 {
                     if (clients[i].Id != id)
-                        clients[i].Stream.Write(data, 0, data.Length);
+                        try { clients[i].Stream.Write(data, 0, data.Length); } catch { } // получатель ушёл или ещё не готов: пропускаем его
                 }
             }
         }
@@ -241,7 +242,7 @@ namespace Server
                 for (int i = 0; i < clients.Length; i++)
                 {
                     if (clients[i].Id != id)
-                        clients[i].Stream.Write(data, 0, data.Length);
+                        try { clients[i].Stream.Write(data, 0, data.Length); } catch { } // получатель ушёл или ещё не готов: пропускаем его
                 }
             }
         }

@@ -1,3 +1,5 @@
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -9,7 +11,7 @@ namespace Server.Tests
         public void StartsOnTheTypedPort()
         {
             using var server = new ServerProcess();
-            Assert.Contains("Для остановки сервера, нажмите '#'", server.Output);
+            server.WaitOutput("Для остановки сервера, нажмите '#'");
             using var alice = new ChatClient(server, "alice");
         }
 
@@ -40,6 +42,23 @@ namespace Server.Tests
             alice.Send("hello all");
             bob.Read("[alice] : hello all");
             alice.AssertNothingReceived();
+
+            // a message that comes in two packets, split inside a character
+            byte[] data = Encoding.Unicode.GetBytes("привет");
+            alice.Stream.Write(data, 0, 3);
+            Thread.Sleep(300);
+            alice.Stream.Write(data, 3, data.Length - 3);
+            Assert.DoesNotContain('\uFFFD', bob.Read("ривет"));
+
+            // others that come and go meanwhile cut no sender off
+            for (int i = 0; i < 20; i++)
+            {
+                new ChatClient(server, "dan").Dispose();
+                alice.Send("a");
+                alice.Send("b");
+            }
+            alice.Send("still here");
+            bob.Read("still here");
         }
 
         [Fact]
@@ -92,11 +111,14 @@ namespace Server.Tests
             using var alice = new ChatClient(server, "alice");
             var bob = new ChatClient(server, "bob");
             alice.Read("(bob) - [Online]");
+            var early = new TcpClient("127.0.0.1", server.Port); // leaves before its nickname
+            Thread.Sleep(300);
+            early.Client.Close(0); // resets the connection
             bob.Dispose();
             alice.Read("(bob) [Offline] [");
             Thread.Sleep(300); // the server drops bob from its list just after announcing him
             alice.Send("/list");
-            Assert.DoesNotContain("bob", alice.Read("1) Никнейм: alice"));
+            Assert.DoesNotContain("2)", alice.Read("1) Никнейм: alice"));
         }
 
         [Fact]
